@@ -89,11 +89,11 @@ namespace RenreRel
 					if (fFSubKey != null)
 					{
 						var allFF = client.AllFlagsState(user).ToValuesMap();
-						RegistryValueKind regValueKind = RegistryValueKind.String;
 						if (allFF.Count > 0)
 						{
 							foreach (var keyValuePair in allFF)
 							{
+								RegistryValueKind regValueKind = RegistryValueKind.String;
 								switch (keyValuePair.Value.Type)
 								{
 									case JTokenType.Integer:
@@ -104,9 +104,9 @@ namespace RenreRel
 										regValueKind = RegistryValueKind.String;
 										break;
 								}
-								// A flag value of any other type (float, array, object) keeps the
-								// kind chosen for the previous flag, or String for the first one.
-								fFSubKey.SetValue(keyValuePair.Key, keyValuePair.Value, regValueKind);
+								// A flag value of any other type (float, array, object) is written as a
+								// String, as its text.
+								fFSubKey.SetValue(keyValuePair.Key, regValueKind == RegistryValueKind.String ? (object)keyValuePair.Value.ToString() : keyValuePair.Value, regValueKind);
 							}
 						}
 						fFSubKey.Close();
@@ -166,10 +166,12 @@ namespace RenreRel
 							using (RegistryKey subKeyName = readonlyStoreSubKeysKey.OpenSubKey(name))
 							{
 								// A site without a configUrl, or with a value that is not an
-								// absolute URI, throws here and stops the scan, so the sites after
-								// it are not sent.
-								System.Uri galretiaUrl = new Uri((string)subKeyName.GetValue(REGVAL_CONFIG_URL, null));
-								list.Add(galretiaUrl.Host);
+								// absolute URI, is skipped and the scan goes on.
+								System.Uri galretiaUrl;
+								if (Uri.TryCreate((string)subKeyName.GetValue(REGVAL_CONFIG_URL, null), UriKind.Absolute, out galretiaUrl))
+								{
+									list.Add(galretiaUrl.Host);
+								}
 							}
 						}
 						readonlyStoreSubKeysKey.Close();
