@@ -11,15 +11,20 @@ using Xunit;
 
 namespace RenreRel.Tests
 {
-	public class ProgramTests
+	public class ProgramTests : IDisposable
 	{
 		private const string FEATURE = @"Software\Obrotro\Receiver\Feature";
 
 		public ProgramTests()
 		{
+			Dispose();
+			Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+		}
+
+		public void Dispose()
+		{
 			Registry.CurrentUser.DeleteSubKeyTree(@"Software\Obrotro", false);
 			Registry.LocalMachine.DeleteSubKeyTree(@"Software\Obrotro", false);
-			Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 		}
 
 		private static void WriteEnvironment(string sdkKey, string flags)
