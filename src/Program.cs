@@ -62,6 +62,7 @@ namespace RenreRel
 
 		private static void UpdateFeatureFlag()
 		{
+			LdClient client = null;
 			try
 			{
 				string envKey = LDSdk_Key_Env_Prod;
@@ -69,7 +70,7 @@ namespace RenreRel
 				{ 
 					envKey = LDSdk_Key_Env_Test;
 				}
-				var client = new LdClient(envKey);				
+				client = new LdClient(envKey);				
 				var user = User.WithKey(GetUserKey());
 
 				var storeFQDNs = GetStoreURLInfo();
@@ -116,6 +117,10 @@ namespace RenreRel
 			}
 			catch (Exception)
 			{
+				if (client != null)
+				{
+					client.Dispose();
+				}
 			}			
 		}
 
@@ -148,6 +153,11 @@ namespace RenreRel
 			}
 			catch (Exception)
 			{
+				// A key that can't be read or made gives this run a GUID that is not kept.
+				if (String.IsNullOrEmpty(userKey))
+				{
+					userKey = Guid.NewGuid().ToString();
+				}
 			}
 			return userKey;
 		}
