@@ -173,12 +173,12 @@ namespace RenreRel
 					{
 						foreach (string name in readonlyStoreSubKeysKey.GetSubKeyNames())
 						{
-							using (RegistryKey subKeyName = readonlyStoreSubKeysKey.OpenSubKey(name))
+							using (RegistryKey siteKey = readonlyStoreSubKeysKey.OpenSubKey(name))
 							{
 								// A site without a configUrl, or with a value that is not an
 								// absolute URI, is skipped and the scan goes on.
 								System.Uri galretiaUrl;
-								if (Uri.TryCreate((string)subKeyName.GetValue(REGVAL_CONFIG_URL, null), UriKind.Absolute, out galretiaUrl))
+								if (Uri.TryCreate((string)siteKey.GetValue(REGVAL_CONFIG_URL, null), UriKind.Absolute, out galretiaUrl))
 								{
 									list.Add(galretiaUrl.Host);
 								}
