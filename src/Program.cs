@@ -138,7 +138,7 @@ namespace RenreRel
 						{
 							// A missing or empty key is replaced by a new GUID and stored, so the
 							// same user keeps one identity across runs.
-							userKey = System.Guid.NewGuid().ToString();
+							userKey = Guid.NewGuid().ToString();
 							cSubKey.SetValue(REGVAL_USER, userKey, RegistryValueKind.String);
 						}
 						cSubKey.Close();
@@ -177,7 +177,7 @@ namespace RenreRel
 							{
 								// A site without a configUrl, or with a value that is not an
 								// absolute URI, is skipped and the scan goes on.
-								System.Uri galretiaUrl;
+								Uri galretiaUrl;
 								if (Uri.TryCreate((string)siteKey.GetValue(REGVAL_CONFIG_URL, null), UriKind.Absolute, out galretiaUrl))
 								{
 									list.Add(galretiaUrl.Host);
